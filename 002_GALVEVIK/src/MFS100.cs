@@ -787,7 +787,7 @@ namespace GALVEVIK
                 Marshal.Copy(probeANSI, 0, probe, probeANSI.Length);
                 Marshal.Copy(galleryANSI, 0, gallery, galleryANSI.Length);
 
-                return NativeMethods.MFS100MatchISO(probe, gallery, 180, ref score);
+                return NativeMethods.MFS100MatchANSI(probe, gallery, 180, ref score);
             }
             catch (Exception ex)
             {
