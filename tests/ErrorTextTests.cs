@@ -16,7 +16,10 @@ namespace Tests
         {
             Assert.Equal("MFS100 not Found", MFS100Exception.GetErrorString(MFS100Exception.MFS100_E_NO_DEVICE));
             Assert.Equal("Error code not evaulated", MFS100Exception.GetErrorString(12345));
-            Assert.Equal("Timeout", new MFS100().GetErrorMsg(-1140));
+            using (MFS100 mfs100 = Scanner.Create())
+            {
+                Assert.Equal("Timeout", mfs100.GetErrorMsg(-1140));
+            }
         }
 
         [Fact]

@@ -80,7 +80,10 @@ namespace Tests
 
             Assert.Equal(-1322, mfs100.Init("not a key!"));
             Assert.Equal(-1322, mfs100.Init(new byte[] { 1, 2, 3 }));
-            Assert.Equal(-1322, new MFS100("a2V5").Init());
+            using (MFS100 keyed = new MFS100("a2V5"))
+            {
+                Assert.Equal(-1322, keyed.Init());
+            }
             Assert.Equal("", mfs100.GetCertification());
 
             Scanner.Unplug();
