@@ -5,7 +5,8 @@ namespace galvevik.loger
 {
     /// <summary>
     /// The RD service's log writer: each call appends a time-stamped line to an hourly log file in a
-    /// folder under the temp path.
+    /// folder under the temp path. Every caller passes false as flag, and nothing shows what it
+    /// switches, so it has no effect here.
     /// </summary>
     public class LogWriter
     {
