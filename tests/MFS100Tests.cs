@@ -43,6 +43,16 @@ namespace Tests
             Assert.Equal(new byte[] { 0xFF, 0xA0 }, data.WSQImage.Take(2));
         }
 
+        /// <summary>
+        /// Captures the finger on the glass, as a job needs it to go on.
+        /// </summary>
+        FingerData Capture()
+        {
+            FingerData data = null;
+            Assert.Equal(0, mfs100.AutoCapture(ref data, 5000, false, false));
+            return data;
+        }
+
         [Fact]
         public void CreatingUnpacksTheNativeLibrariesAndSignalsTheConnectedScanner()
         {
@@ -147,13 +157,12 @@ namespace Tests
         [Fact]
         public void MatchScoresTheSameFingerHighAndAnotherLow()
         {
-            FingerData first = null, second = null;
             int score = 0;
             Assert.Equal(0, mfs100.Init());
             Scanner.PlaceFinger(0.3, 9, 1);
-            Assert.Equal(0, mfs100.AutoCapture(ref first, 5000, false, false));
+            FingerData first = Capture();
             Scanner.PlaceFinger(1.2, 11, 2);
-            Assert.Equal(0, mfs100.AutoCapture(ref second, 5000, false, false));
+            FingerData second = Capture();
 
             Assert.Equal(0, mfs100.MatchISO(first.ISOTemplate, first.ISOTemplate, ref score));
             Assert.True(score >= 90, "same finger, ISO: " + score);
@@ -171,14 +180,14 @@ namespace Tests
         [Fact]
         public void RotateImageTurnsTheNextCapture()
         {
-            FingerData upright = null, turned = null;
+            FingerData turned = null;
             Assert.Equal(0, mfs100.Init());
             Scanner.PlaceFinger(0.3, 9, 1);
-            Assert.Equal(0, mfs100.AutoCapture(ref upright, 5000, false, false));
+            FingerData upright = Capture();
             try
             {
                 Assert.True(mfs100.RotateImage(1));
-                Assert.Equal(0, mfs100.AutoCapture(ref turned, 5000, false, false));
+                turned = Capture();
             }
             finally
             {
@@ -190,10 +199,9 @@ namespace Tests
         [Fact]
         public void RawDataConvertsToBitmapBytesAndBack()
         {
-            FingerData data = null;
             Assert.Equal(0, mfs100.Init());
             Scanner.PlaceFinger(0.3, 9, 1);
-            Assert.Equal(0, mfs100.AutoCapture(ref data, 5000, false, false));
+            FingerData data = Capture();
 
             byte[] bmp = mfs100.RawToBitmapBytes(data.RawData);
             Bitmap bitmap = mfs100.BytesToBitmap(bmp);
