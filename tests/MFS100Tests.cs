@@ -125,18 +125,31 @@ namespace Tests
         public void StartCapturePreviewsAFingerUnderTheQualityBarUntilStopped()
         {
             ManualResetEventSlim previewed = new ManualResetEventSlim(), completed = new ManualResetEventSlim();
-            int code = 0;
+            int code = 0, stopped = 0;
             mfs100.OnPreview += data => previewed.Set();
-            mfs100.OnCaptureCompleted += (status, errorCode, message, data) => { code = errorCode; completed.Set(); };
+            mfs100.OnCaptureCompleted += (status, errorCode, message, data) =>
+            {
+                code = errorCode;
+                stopped += errorCode == -1319 ? 1 : 0;
+                completed.Set();
+            };
             Assert.Equal(0, mfs100.Init());
             Scanner.PlaceFinger(0.3, 9, 1, 80, 80);
             Assert.Equal(-1321, mfs100.StopCapture());
+
+            // A capture that ends by itself must not let the next StopCapture return before its capture ends.
+            Assert.Equal(0, mfs100.StartCapture(60, 200));
+            Assert.True(completed.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal(-1140, code);
+            completed.Reset();
 
             Assert.Equal(0, mfs100.StartCapture(60, 0, true));
             Assert.True(previewed.Wait(TimeSpan.FromSeconds(5)));
             Assert.Equal(0, mfs100.StopCapture());
             Assert.True(completed.IsSet);
             Assert.Equal(-1319, code);
+            Assert.Equal(-1321, mfs100.StopCapture());
+            Assert.Equal(1, stopped);
         }
 
         [Fact]

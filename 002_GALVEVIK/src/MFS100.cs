@@ -562,6 +562,7 @@ namespace GALVEVIK
                     }
 
                     stop = false;
+                    myevent.Reset();
 
                     Thread myWorker = new Thread(ImageCallback);
                     myWorker.IsBackground = true;
