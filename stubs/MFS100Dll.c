@@ -16,10 +16,11 @@
 #include <ctype.h>
 #include <time.h>
 #include <unistd.h>
-#include <sys/stat.h>
 
 #include "iengine_ansi_iso.h"
+#include "usb.h"
 
+#define DEVICE "MFS100"
 #define WIDTH 300
 #define HEIGHT 400
 #define FRAME_MS 40
@@ -44,34 +45,13 @@ static int initialized = 0;
 static int rotated = 0;
 static unsigned char *wsqImage = NULL;
 
-/* The path of a file of the plugged scanner ("" for its folder), or NULL when USB_DEVICES is unset. */
-static const char *DevicePath(const char *name, char *path, size_t size)
-{
-    const char *usb = getenv("USB_DEVICES");
-
-    if (usb == NULL)
-    {
-        return NULL;
-    }
-    snprintf(path, size, "%s/MFS100/%s", usb, name);
-    return path;
-}
-
-static int Connected(void)
-{
-    char path[4096];
-    struct stat st;
-
-    return DevicePath("", path, sizeof path) != NULL && stat(path, &st) == 0 && S_ISDIR(st.st_mode);
-}
-
 static int Ready(void)
 {
     if (!initialized)
     {
         return MFS100_E_NOT_INITIALIZED;
     }
-    return Connected() ? MFS100_E_SUCCESS : MFS100_E_NO_DEVICE;
+    return Connected(DEVICE) ? MFS100_E_SUCCESS : MFS100_E_NO_DEVICE;
 }
 
 /* The next number of a PGM header, past white space and comments; -1 if there is none. */
@@ -110,7 +90,7 @@ static void ReadFrame(unsigned char *frame)
     int width, height, maxval;
 
     memset(frame, 255, WIDTH * HEIGHT);
-    if (DevicePath("finger.pgm", path, sizeof path) != NULL && (f = fopen(path, "rb")) != NULL)
+    if (DevicePath(DEVICE, "finger.pgm", path, sizeof path) != NULL && (f = fopen(path, "rb")) != NULL)
     {
         if (fgetc(f) == 'P' && fgetc(f) == '5' && (width = PgmNumber(f)) > 0 && (height = PgmNumber(f)) > 0
             && (maxval = PgmNumber(f)) > 0 && maxval < 256)
@@ -163,7 +143,7 @@ static void Put16(unsigned char *p, int value)
 
 int MFS100DeviceConnected(void)
 {
-    return Connected() ? MFS100_E_SUCCESS : MFS100_E_NO_DEVICE;
+    return Connected(DEVICE) ? MFS100_E_SUCCESS : MFS100_E_NO_DEVICE;
 }
 
 int MFS100Init(char *serialno)
@@ -172,7 +152,7 @@ int MFS100Init(char *serialno)
     {
         return MFS100_E_NULLPARAM;
     }
-    if (!Connected())
+    if (!Connected(DEVICE))
     {
         return MFS100_E_NO_DEVICE;
     }

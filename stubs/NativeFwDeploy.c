@@ -13,9 +13,13 @@
 #include <time.h>
 #include <sys/stat.h>
 
+#include "usb.h"
+
 #define L1_LOG_LEVEL_OFF 0
 #define L1_LOG_LEVEL_ERROR 1
 #define L1_LOG_LEVEL_INFO 2
+
+#define DEVICE "MFS110"
 
 #define L1_MAX_PEM_CERT_LENGTH 2000 /* clsfw's buffer */
 
@@ -29,27 +33,6 @@
 
 static int logLevel = L1_LOG_LEVEL_OFF;
 static char logFolder[4096];
-
-/* The path of a file of the plugged device ("" for its folder), or NULL when USB_DEVICES is unset. */
-static const char *DevicePath(const char *name, char *path, size_t size)
-{
-    const char *usb = getenv("USB_DEVICES");
-
-    if (usb == NULL)
-    {
-        return NULL;
-    }
-    snprintf(path, size, "%s/MFS110/%s", usb, name);
-    return path;
-}
-
-static int Connected(void)
-{
-    char path[4096];
-    struct stat st;
-
-    return DevicePath("", path, sizeof path) != NULL && stat(path, &st) == 0 && S_ISDIR(st.st_mode);
-}
 
 /* Writes a line for the call to the log, as the log level asks, and gives back its result. */
 static int Log(int ret, const char *format, ...)
@@ -120,11 +103,11 @@ int L1_GetCertificate(unsigned char *out_cert, int *out_cert_len)
     {
         return Log(L1_E_INVALID_PARAM, "L1_GetCertificate");
     }
-    if (!Connected())
+    if (!Connected(DEVICE))
     {
         return Log(L1_E_NOT_CONNECTED, "L1_GetCertificate");
     }
-    if ((f = fopen(DevicePath("certificate.pem", path, sizeof path), "rb")) == NULL)
+    if ((f = fopen(DevicePath(DEVICE, "certificate.pem", path, sizeof path), "rb")) == NULL)
     {
         return Log(L1_E_NO_CERTIFICATE, "L1_GetCertificate");
     }
@@ -151,11 +134,11 @@ int L1_DeployFirmware(const unsigned char *t_BlobImage, int t_BlobLen)
     {
         return Log(L1_E_INVALID_PARAM, "L1_DeployFirmware(%d bytes)", t_BlobLen);
     }
-    if (!Connected())
+    if (!Connected(DEVICE))
     {
         return Log(L1_E_NOT_CONNECTED, "L1_DeployFirmware(%d bytes)", t_BlobLen);
     }
-    if ((f = fopen(DevicePath("firmware.bin", path, sizeof path), "wb")) == NULL)
+    if ((f = fopen(DevicePath(DEVICE, "firmware.bin", path, sizeof path), "wb")) == NULL)
     {
         return Log(L1_E_WRITE_FAILED, "L1_DeployFirmware(%d bytes)", t_BlobLen);
     }
