@@ -47,10 +47,11 @@ static void BlockStats(const unsigned char *raw, int width, int height, int bx, 
     *sd = sqrt(fmax(0, squares / n - *mean * *mean));
 }
 
-void IEngine_Segment(const unsigned char *raw, int width, int height, unsigned char *mask, IEngineSegmentation *seg)
+void IEngine_Segment(const unsigned char *raw, int width, int height, IEngineBlock *blocks, IEngineSegmentation *seg)
 {
     int bw = (width + BLOCK - 1) / BLOCK, bh = (height + BLOCK - 1) / BLOCK;
-    double contrastSum = 0, graySum = 0, mean, sd;
+    double contrastSum = 0, graySum = 0;
+    IEngineBlock block;
 
     seg->blocks = bw * bh;
     seg->fingerBlocks = 0;
@@ -58,16 +59,17 @@ void IEngine_Segment(const unsigned char *raw, int width, int height, unsigned c
     {
         for (int bx = 0; bx < bw; bx++)
         {
-            BlockStats(raw, width, height, bx, by, &mean, &sd);
-            if (mask != NULL)
+            BlockStats(raw, width, height, bx, by, &block.mean, &block.sd);
+            block.finger = block.sd >= FINGER_CONTRAST;
+            if (blocks != NULL)
             {
-                mask[by * bw + bx] = sd >= FINGER_CONTRAST;
+                blocks[by * bw + bx] = block;
             }
-            if (sd >= FINGER_CONTRAST)
+            if (block.finger)
             {
                 seg->fingerBlocks++;
-                contrastSum += sd;
-                graySum += mean;
+                contrastSum += block.sd;
+                graySum += block.mean;
             }
         }
     }
@@ -168,11 +170,11 @@ static void Walk(const unsigned char *skel, int width, int height, int x, int y,
 static int FindMinutiae(const unsigned char *raw, int width, int height, Minutia *found)
 {
     int bw = (width + BLOCK - 1) / BLOCK, bh = (height + BLOCK - 1) / BLOCK, count = 0;
-    unsigned char *mask = malloc(bw * bh), *interior = calloc(bw * bh, 1), *skel = calloc(width * height, 1);
+    IEngineBlock *blocks = malloc(bw * bh * sizeof *blocks);
+    unsigned char *interior = calloc(bw * bh, 1), *skel = calloc(width * height, 1);
     IEngineSegmentation seg;
-    double mean, sd;
 
-    IEngine_Segment(raw, width, height, mask, &seg);
+    IEngine_Segment(raw, width, height, blocks, &seg);
     for (int by = 0; by < bh; by++)
     {
         for (int bx = 0; bx < bw; bx++)
@@ -182,19 +184,18 @@ static int FindMinutiae(const unsigned char *raw, int width, int height, Minutia
             for (int k = 0; k < 8; k++)
             {
                 int nx = bx + DX[k], ny = by + DY[k];
-                inside = inside && nx >= 0 && ny >= 0 && nx < bw && ny < bh && mask[ny * bw + nx];
+                inside = inside && nx >= 0 && ny >= 0 && nx < bw && ny < bh && blocks[ny * bw + nx].finger;
             }
-            interior[by * bw + bx] = inside && mask[by * bw + bx];
-            if (!mask[by * bw + bx])
+            interior[by * bw + bx] = inside && blocks[by * bw + bx].finger;
+            if (!blocks[by * bw + bx].finger)
             {
                 continue;
             }
-            BlockStats(raw, width, height, bx, by, &mean, &sd);
             for (int y = by * BLOCK; y < height && y < (by + 1) * BLOCK; y++)
             {
                 for (int x = bx * BLOCK; x < width && x < (bx + 1) * BLOCK; x++)
                 {
-                    skel[y * width + x] = x > 0 && y > 0 && x < width - 1 && y < height - 1 && raw[y * width + x] < mean;
+                    skel[y * width + x] = x > 0 && y > 0 && x < width - 1 && y < height - 1 && raw[y * width + x] < blocks[by * bw + bx].mean;
                 }
             }
         }
@@ -206,7 +207,7 @@ static int FindMinutiae(const unsigned char *raw, int width, int height, Minutia
         for (int x = 1; x < width - 1 && count < IENGINE_MAX_MINUTIAE; x++)
         {
             int p[8], crossings = 0, branches = 0, ex, ey;
-            double sx = 0, sy = 0;
+            double sx = 0, sy = 0, sd = blocks[(y / BLOCK) * bw + x / BLOCK].sd;
 
             if (!skel[y * width + x] || !interior[(y / BLOCK) * bw + x / BLOCK])
             {
@@ -235,7 +236,6 @@ static int FindMinutiae(const unsigned char *raw, int width, int height, Minutia
                     branches++;
                 }
             }
-            BlockStats(raw, width, height, x / BLOCK, y / BLOCK, &mean, &sd);
             found[count].x = x;
             found[count].y = y;
             found[count].type = crossings == 2 ? 1 : 2;
@@ -245,7 +245,7 @@ static int FindMinutiae(const unsigned char *raw, int width, int height, Minutia
         }
     }
 
-    free(mask);
+    free(blocks);
     free(interior);
     free(skel);
     return seg.fingerBlocks > 0 ? count : -1;

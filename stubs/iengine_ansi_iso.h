@@ -23,8 +23,15 @@ typedef struct
     int fingerGray;    /* mean gray of the finger's blocks, 255 without a finger */
 } IEngineSegmentation;
 
-/* Splits the frame into blocks and tells which the finger covers (mask: one byte a block, may be NULL). */
-void IEngine_Segment(const unsigned char *raw, int width, int height, unsigned char *mask, IEngineSegmentation *seg);
+typedef struct
+{
+    double mean; /* gray */
+    double sd;   /* standard deviation of the gray */
+    int finger;  /* whether its ridge contrast shows a finger */
+} IEngineBlock;
+
+/* Splits the frame into blocks and tells which the finger covers (blocks: one a block, may be NULL). */
+void IEngine_Segment(const unsigned char *raw, int width, int height, IEngineBlock *blocks, IEngineSegmentation *seg);
 
 /* Writes the frame's feature points as a record of the format; 0, or a negative code. */
 int IEngine_ExtractTemplate(const unsigned char *raw, int width, int height, int format, unsigned char *record, int *length);
