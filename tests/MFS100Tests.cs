@@ -105,20 +105,37 @@ namespace Tests
         {
             ManualResetEventSlim completed = new ManualResetEventSlim();
             object[] result = null;
-            mfs100.OnCaptureCompleted += (status, code, message, data) => { result = new object[] { status, code, message, data }; completed.Set(); };
+            int timeouts = 0;
+            mfs100.OnCaptureCompleted += (status, code, message, data) =>
+            {
+                result = new object[] { status, code, message, data };
+                // A capture started again from this handler must time out by itself too.
+                if (code == -1140 && timeouts++ == 0)
+                {
+                    mfs100.StartCapture(60, 300);
+                    return;
+                }
+                completed.Set();
+            };
             Assert.Equal(0, mfs100.Init());
             Scanner.PlaceFinger(0.3, 9, 1);
 
             Assert.Equal(0, mfs100.StartCapture(60, 5000));
             Assert.True(completed.Wait(TimeSpan.FromSeconds(5)));
             Assert.Equal(new object[] { true, 0, "Success" }, result.Take(3));
-            AssertFingerData((FingerData)result[3]);
+            FingerData first = (FingerData)result[3];
+            AssertFingerData(first);
+            byte[] image = mfs100.BitmapToBytes(first.FingerImage);
 
             completed.Reset();
             Scanner.LiftFinger();
             Assert.Equal(0, mfs100.StartCapture(60, 300));
             Assert.True(completed.Wait(TimeSpan.FromSeconds(5)));
             Assert.Equal(new object[] { false, -1140, "Timeout", null }, result);
+            Assert.Equal(2, timeouts);
+
+            Assert.Equal(0, mfs100.Uninit());
+            Assert.Equal(image, mfs100.BitmapToBytes(first.FingerImage));
         }
 
         [Fact]
@@ -143,6 +160,7 @@ namespace Tests
             Assert.Equal(-1140, code);
             completed.Reset();
 
+            string[] bitmaps = Directory.GetFiles(Environment.CurrentDirectory, "*.bmp");
             Assert.Equal(0, mfs100.StartCapture(60, 0, true));
             Assert.True(previewed.Wait(TimeSpan.FromSeconds(5)));
             Assert.Equal(0, mfs100.StopCapture());
@@ -150,6 +168,7 @@ namespace Tests
             Assert.Equal(-1319, code);
             Assert.Equal(-1321, mfs100.StopCapture());
             Assert.Equal(1, stopped);
+            Assert.Equal(bitmaps, Directory.GetFiles(Environment.CurrentDirectory, "*.bmp"));
         }
 
         [Fact]
@@ -160,11 +179,17 @@ namespace Tests
             Scanner.PlaceFinger(0.3, 9, 1);
             Assert.Equal(0, mfs100.AutoCapture(ref data, 5000, false, false));
             AssertFingerData(data);
+            FingerData first = data;
 
             Scanner.LiftFinger();
             Assert.Equal(-1140, mfs100.AutoCapture(ref data, 300, false, false));
             Assert.Null(data);
             Assert.Equal(-1324, mfs100.AutoCapture(ref data, 300, false, true));
+
+            // A later capture leaves the first its own image.
+            Scanner.PlaceFinger(1.2, 11, 2);
+            Capture();
+            Assert.Equal(mfs100.RawToBitmapBytes(first.RawData), mfs100.BitmapToBytes(first.FingerImage));
         }
 
         [Fact]

@@ -55,6 +55,8 @@ namespace GALVEVIK
         private bool _ShowPreview = false;
 
         AutoResetEvent myevent;
+        Thread myWorker;
+        System.Threading.Timer timer;
 
         Stopwatch watch = new Stopwatch();
 
@@ -84,7 +86,7 @@ namespace GALVEVIK
             // Create a one-shot timer that fires after two seconds.
             try
             {
-                System.Threading.Timer timer = new System.Threading.Timer(CheckDevice, null, TimeSpan.FromMilliseconds(2000), TimeSpan.FromMilliseconds(-1));
+                timer = new System.Threading.Timer(CheckDevice, null, TimeSpan.FromMilliseconds(2000), TimeSpan.FromMilliseconds(-1));
             }
             catch (Exception ex)
             {
@@ -415,6 +417,7 @@ namespace GALVEVIK
                     IntPtr keyptr = Marshal.AllocHGlobal(key.Length);
                     Marshal.Copy(key, 0, keyptr, key.Length);
                     ret = NativeMethods.MFS100Init(sno, keyptr);
+                    Marshal.FreeHGlobal(keyptr);
                 }
                 else
                 {
@@ -440,6 +443,10 @@ namespace GALVEVIK
                     //managed code
                     rawdata = new byte[_rawSize];
 
+                    if (bitmap != null)
+                    {
+                        bitmap.Dispose();
+                    }
                     bitmap = new Bitmap(_Width, _Height, PixelFormat.Format8bppIndexed);
                     FinalFrame = Marshal.AllocHGlobal(_rawSize);
                     BitmapImageData = Marshal.AllocHGlobal(_rawSize + 1078);
@@ -564,7 +571,7 @@ namespace GALVEVIK
                     stop = false;
                     myevent.Reset();
 
-                    Thread myWorker = new Thread(ImageCallback);
+                    myWorker = new Thread(ImageCallback);
                     myWorker.IsBackground = true;
                     myWorker.Start();
                 }
@@ -648,7 +655,7 @@ namespace GALVEVIK
                     bitmap.UnlockBits(bmpData);
                     bitmap.Palette = pal;
                     bitmap.SetResolution(500, 500);
-                    fingerprintData._FingerImage = bitmap;
+                    fingerprintData._FingerImage = (Bitmap)bitmap.Clone();
 
                     fingerprintData._Bpp = info.getBpp(fingerprintData.FingerImage.PixelFormat);
                     fingerprintData._GrayScale = info.getGrayScale(fingerprintData._Bpp);
@@ -1043,7 +1050,7 @@ namespace GALVEVIK
                                         bitmap.Palette = pal;
                                         bitmap.SetResolution(500, 500);
 
-                                        fingerData._FingerImage = bitmap;
+                                        fingerData._FingerImage = (Bitmap)bitmap.Clone();
                                         fingerData._Quality = quality;
                                         fingerData._Nfiq = NFIQ;
                                         fingerData._RawData = new byte[_rawSize];
@@ -1134,9 +1141,6 @@ namespace GALVEVIK
 
                                                 fingerData._FingerImage = bitmap;
 
-                                                fingerData.FingerImage.Save(DateTime.Now.ToString("yyyyMMddHHmmss") + "_NFIQ_" + NFIQ + ".bmp");
-                                                Thread.Sleep(500);
-
                                                 fingerData._Quality = quality;
                                                 fingerData._RawData = new byte[_rawSize];
                                                 Marshal.Copy(FinalFrame, fingerData._RawData, 0, _rawSize);
@@ -1166,8 +1170,11 @@ namespace GALVEVIK
             {
                 try
                 {
-                    watch.Stop();
-                    watch.Reset();
+                    if (myWorker == Thread.CurrentThread)
+                    {
+                        watch.Stop();
+                        watch.Reset();
+                    }
                 }
                 catch { }
 
@@ -1195,9 +1202,12 @@ namespace GALVEVIK
                 }
                 catch { }
 
-                myevent.Set();
+                if (myWorker == Thread.CurrentThread)
+                {
+                    isrunning = false;
 
-                isrunning = false;
+                    myevent.Set();
+                }
 
                 GC.Collect();
             }
@@ -1296,7 +1306,10 @@ namespace GALVEVIK
 
             try
             {
-                _str1 = Application.StartupPath;
+                if (_str1.Trim().Length == 0)
+                {
+                    _str1 = Application.StartupPath;
+                }
             }
             catch { }
 
@@ -1314,7 +1327,9 @@ namespace GALVEVIK
         {
             try
             {
+                Marshal.FreeHGlobal(FinalFrame);
                 FinalFrame = IntPtr.Zero;
+                Marshal.FreeHGlobal(BitmapImageData);
                 BitmapImageData = IntPtr.Zero;
                 ptrIsoTemplate = IntPtr.Zero;
                 ptrAnsiTemplate = IntPtr.Zero;
