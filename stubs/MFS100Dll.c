@@ -1,6 +1,6 @@
 /*
  * Stand-in for the MFS100 scanner's driver (MFS100Dll.dll): not the maker's code, and no device.
- * Written from the calls of GALVEVIK.MFS100 (002_GALVEVIK/src/Dll64.cs).
+ * Written from the calls of GALVEVIK.MFS100 (GALVEVIK/src/Dll64.cs).
  *
  * The USB port is the folder named by the environment variable USB_DEVICES, read at every call: each
  * subfolder is a plugged device named by its caption. The scanner is connected while $USB_DEVICES/MFS100
