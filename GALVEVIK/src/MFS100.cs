@@ -379,7 +379,7 @@ namespace GALVEVIK
         private int InitDevice()
         {
             deviceInfo = null;
-            int ret = -1000;
+            int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
             IntPtr sno = Marshal.AllocHGlobal(10);
             IntPtr mk = Marshal.AllocHGlobal(10);
             IntPtr mo = Marshal.AllocHGlobal(10);
@@ -411,7 +411,7 @@ namespace GALVEVIK
                     }
                     catch
                     {
-                        return -1322;
+                        return MFS100Exception.MFS100_E_INVALID_KEY;
                     }
 
                     IntPtr keyptr = Marshal.AllocHGlobal(key.Length);
@@ -468,7 +468,7 @@ namespace GALVEVIK
             }
             catch (Exception ex)
             {
-                ret = -1000;
+                ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
                 WriteLog("MFS100.Init: " + ex.ToString());
                 throw new Exception(ex.ToString());
             }
@@ -549,7 +549,7 @@ namespace GALVEVIK
 
         public int StartCapture(int Quality = 60, int TimeOut = 10000, bool ShowPreview = false)
         {
-            int ret = -1000;
+            int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
 
             try
             {
@@ -578,7 +578,7 @@ namespace GALVEVIK
             }
             catch (Exception ex)
             {
-                ret = -1000;
+                ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
                 WriteLog("MFS100.StartCapture: " + ex.ToString());
                 throw new Exception(ex.ToString());
             }
@@ -596,11 +596,11 @@ namespace GALVEVIK
                     stop = true;
                     myevent.WaitOne();
                     NativeMethods.MFS100StopXcan();
-                    OnCaptureCompleted(false, -1319, MFS100Exception.GetErrorString(-1319), null);
+                    OnCaptureCompleted(false, MFS100Exception.MFS100_E_CAPTURING_STOPPED, MFS100Exception.GetErrorString(MFS100Exception.MFS100_E_CAPTURING_STOPPED), null);
                 }
                 else
                 {
-                    return -1321;
+                    return MFS100Exception.MFS100_E_ALREADY_START_STOP;
                 }
             }
             catch (Exception ex)
@@ -621,7 +621,7 @@ namespace GALVEVIK
             fingerData = new FingerData();
             fingerprintData = null;
 
-            int ret = -1000;
+            int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
 
             _TimeOut = TimeOut;
             _ShowPreview = ShowPreview;
@@ -692,7 +692,7 @@ namespace GALVEVIK
             }
             catch (Exception ex)
             {
-                ret = -1000;
+                ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
                 WriteLog("MFS100.AutoCapture: " + ex.ToString());
                 throw new Exception(ex.ToString());
             }
@@ -729,14 +729,14 @@ namespace GALVEVIK
 
         public int MatchISO(byte[] probeISO, byte[] galleryISO, ref int score)
         {
-            int ret = -1000;
+            int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
 
             score = 0;
 
             if (probeISO is null || probeISO.Length <= 0
                 || galleryISO is null || galleryISO.Length <= 0)
             {
-                return -1138;
+                return MFS100Exception.MFS100_E_NULL_TEMPLATE;
             }
 
             IntPtr probe = Marshal.AllocHGlobal(probeISO.Length);
@@ -751,7 +751,7 @@ namespace GALVEVIK
             }
             catch (Exception ex)
             {
-                ret = -1000;
+                ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
                 WriteLog("MFS100.MatchISO: " + ex.ToString());
                 throw new Exception(ex.ToString());
             }
@@ -777,14 +777,14 @@ namespace GALVEVIK
 
         public int MatchANSI(byte[] probeANSI, byte[] galleryANSI, ref int score)
         {
-            int ret = -1000;
+            int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
 
             score = 0;
 
             if (probeANSI is null || probeANSI.Length <= 0
                 || galleryANSI is null || galleryANSI.Length <= 0)
             {
-                return -1138;
+                return MFS100Exception.MFS100_E_NULL_TEMPLATE;
             }
 
             IntPtr probe = Marshal.AllocHGlobal(probeANSI.Length);
@@ -799,7 +799,7 @@ namespace GALVEVIK
             }
             catch (Exception ex)
             {
-                ret = -1000;
+                ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
                 WriteLog("MFS100.MatchANSI: " + ex.ToString());
                 throw new Exception(ex.ToString());
             }
@@ -973,7 +973,7 @@ namespace GALVEVIK
         private void ImageCallback()
         {
             MFS100 lockMe = null;
-            int ret = -1000;
+            int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
             bool lockTaken = false;
             bool bLock = false;
             int quality = 0, NFIQ = 0, isoTemplateLength = 0;
@@ -998,7 +998,7 @@ namespace GALVEVIK
                             {
                                 stop = true;
 
-                                ret = -1140;
+                                ret = MFS100Exception.MFS100_E_TIMEOUT;
                                 NativeMethods.MFS100StopXcan();
                                 OnCaptureCompleted.Invoke(false, ret, MFS100Exception.GetErrorString(ret), null);
 
