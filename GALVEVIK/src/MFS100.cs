@@ -940,7 +940,7 @@ namespace GALVEVIK
 
         #region ------------------- Private Functions -------------------
 
-        private void MFS100AutoCaptureCallback(IntPtr _intrawData)
+        private void MFS100AutoCaptureCallback(IntPtr RawImage)
         {
             try
             {
@@ -948,17 +948,17 @@ namespace GALVEVIK
                 {
                     byte[] rawdata = new byte[_rawSize + 1078];
 
-                    Bitmap kkk = new Bitmap(deviceInfo.Width, deviceInfo.Height, deviceInfo.Width, PixelFormat.Format8bppIndexed, _intrawData);
-                    kkk.Palette = pal;
-                    kkk.SetResolution(500, 500);
+                    Bitmap previewImage = new Bitmap(deviceInfo.Width, deviceInfo.Height, deviceInfo.Width, PixelFormat.Format8bppIndexed, RawImage);
+                    previewImage.Palette = pal;
+                    previewImage.SetResolution(500, 500);
 
-                    fingerData._FingerImage = new Bitmap(kkk);
-                    kkk.Dispose();
+                    fingerData._FingerImage = new Bitmap(previewImage);
+                    previewImage.Dispose();
 
                     int NFIQ = 0;
-                    int isoTemplateLength = 0;
+                    int contrast = 0;
                     int quality = 0;
-                    NativeMethods.MFS100GetQuality(_intrawData, ref quality, ref isoTemplateLength, ref NFIQ);
+                    NativeMethods.MFS100GetQuality(RawImage, ref quality, ref contrast, ref NFIQ);
                     fingerData._Quality = quality;
 
                     OnPreview(fingerData);
@@ -976,7 +976,7 @@ namespace GALVEVIK
             int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
             bool lockTaken = false;
             bool bLock = false;
-            int quality = 0, NFIQ = 0, isoTemplateLength = 0;
+            int quality = 0, NFIQ = 0, contrast = 0;
 
             fingerData = new FingerData();
 
@@ -1019,9 +1019,9 @@ namespace GALVEVIK
                             {
                                 quality = 0;
                                 NFIQ = 0;
-                                isoTemplateLength = 0;
+                                contrast = 0;
 
-                                ret = NativeMethods.MFS100GetQuality(FinalFrame, ref quality, ref isoTemplateLength, ref NFIQ);
+                                ret = NativeMethods.MFS100GetQuality(FinalFrame, ref quality, ref contrast, ref NFIQ);
                                 
                                 if (ret != 0)
                                 {
@@ -1034,7 +1034,7 @@ namespace GALVEVIK
                                 else
                                 {
                                     if (quality >= _Quality
-                                        && isoTemplateLength < 240
+                                        && contrast < 240
                                         )
                                     {
                                         stop = true;
@@ -1236,7 +1236,7 @@ namespace GALVEVIK
 
         private void ExtractNativeLibs()
         {
-            System.Reflection.Assembly _a = null;
+            System.Reflection.Assembly assembly = null;
             ResourceManager rm = null;
 
             try
@@ -1248,8 +1248,8 @@ namespace GALVEVIK
                 string dllPath = AppDirPath + "MFS100Dll.dll";
                 string dllPath2 = AppDirPath + "iengine_ansi_iso.dll";
 
-                _a = System.Reflection.Assembly.GetCallingAssembly();
-                rm = new ResourceManager("GALVEVIK.NativeResources", _a);
+                assembly = System.Reflection.Assembly.GetCallingAssembly();
+                rm = new ResourceManager("GALVEVIK.NativeResources", assembly);
 
                 if (IntPtr.Size == 8)
                 {
@@ -1291,36 +1291,36 @@ namespace GALVEVIK
             finally
             {
                 rm = null;
-                _a = null;
+                assembly = null;
             }
         }
 
         private string GetApplicationDirPath()
         {
-            string _str1 = "";
+            string dirPath = "";
             try
             {
-                _str1 = HttpContext.Current.Server.MapPath("~/bin");
+                dirPath = HttpContext.Current.Server.MapPath("~/bin");
             }
             catch { }
 
             try
             {
-                if (_str1.Trim().Length == 0)
+                if (dirPath.Trim().Length == 0)
                 {
-                    _str1 = Application.StartupPath;
+                    dirPath = Application.StartupPath;
                 }
             }
             catch { }
 
-            if (_str1.Trim().Length > 0)
+            if (dirPath.Trim().Length > 0)
             {
-                if (!_str1.EndsWith(@"/"))
+                if (!dirPath.EndsWith(@"/"))
                 {
-                    _str1 += @"/";
+                    dirPath += @"/";
                 }
             }
-            return _str1;
+            return dirPath;
         }
 
         public void Dispose()
