@@ -430,9 +430,9 @@ namespace GALVEVIK
                 {
                     deviceInfo = new DeviceInfo();
                     NativeMethods.MFS100GetInfo(mk, mo);
-                    deviceInfo._SerialNo = System.Text.RegularExpressions.Regex.Replace(Marshal.PtrToStringAnsi(sno, 10).Trim().ToString(), "[^0-9]+", string.Empty);
-                    deviceInfo._Make = Marshal.PtrToStringAnsi(mk).Trim().ToString();
-                    deviceInfo._Model = Marshal.PtrToStringAnsi(mo).Trim().ToString();
+                    deviceInfo._SerialNo = System.Text.RegularExpressions.Regex.Replace(Marshal.PtrToStringAnsi(sno, 10).Trim(), "[^0-9]+", string.Empty);
+                    deviceInfo._Make = Marshal.PtrToStringAnsi(mk).Trim();
+                    deviceInfo._Model = Marshal.PtrToStringAnsi(mo).Trim();
                     deviceInfo._Width = NativeMethods.MFS100GetWidth();
                     deviceInfo._Height = NativeMethods.MFS100GetHeight();
 
@@ -729,8 +729,6 @@ namespace GALVEVIK
 
         public int MatchISO(byte[] probeISO, byte[] galleryISO, ref int score)
         {
-            int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
-
             score = 0;
 
             if (probeISO is null || probeISO.Length <= 0
@@ -751,7 +749,6 @@ namespace GALVEVIK
             }
             catch (Exception ex)
             {
-                ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
                 WriteLog("MFS100.MatchISO: " + ex.ToString());
                 throw new Exception(ex.ToString());
             }
@@ -777,8 +774,6 @@ namespace GALVEVIK
 
         public int MatchANSI(byte[] probeANSI, byte[] galleryANSI, ref int score)
         {
-            int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
-
             score = 0;
 
             if (probeANSI is null || probeANSI.Length <= 0
@@ -799,7 +794,6 @@ namespace GALVEVIK
             }
             catch (Exception ex)
             {
-                ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
                 WriteLog("MFS100.MatchANSI: " + ex.ToString());
                 throw new Exception(ex.ToString());
             }
@@ -946,8 +940,6 @@ namespace GALVEVIK
             {
                 if (_ShowPreview)
                 {
-                    byte[] rawdata = new byte[_rawSize + 1078];
-
                     Bitmap previewImage = new Bitmap(deviceInfo.Width, deviceInfo.Height, deviceInfo.Width, PixelFormat.Format8bppIndexed, RawImage);
                     previewImage.Palette = pal;
                     previewImage.SetResolution(500, 500);
@@ -972,7 +964,6 @@ namespace GALVEVIK
 
         private void ImageCallback()
         {
-            MFS100 lockMe = null;
             int ret = MFS100Exception.MFS100_E_UNHANDLEDEXCEPTION;
             bool lockTaken = false;
             bool bLock = false;
@@ -989,7 +980,7 @@ namespace GALVEVIK
                     lockTaken = false;
                     try
                     {
-                        Monitor.Enter(lockMe = this, ref lockTaken);
+                        Monitor.Enter(this, ref lockTaken);
                         if (!bLock)
                         {
                             bLock = true;
@@ -1158,7 +1149,7 @@ namespace GALVEVIK
                     }
                     finally
                     {
-                        if (lockTaken) Monitor.Exit(lockMe);
+                        if (lockTaken) Monitor.Exit(this);
                     }
                 }
             }
